@@ -56,7 +56,7 @@ namespace OpenHardwareMonitor.Hardware
                     var chip = new Chip(TypeOf(File.ReadAllText(Path.Combine(folder, "name")).Trim()),
                         InNumberOrder(Directory.GetFiles(folder, "temp*_input")).Select(file => new Sensor(
                             int.Parse(File.ReadAllText(file).Trim(), CultureInfo.InvariantCulture) / 1000f)).ToArray());
-                    bool isGpu = chip.HardwareType == HardwareType.GpuAti || chip.HardwareType == HardwareType.GpuNvidia;
+                    bool isGpu = chip.HardwareType >= HardwareType.GpuAti;
                     if ((chip.HardwareType != HardwareType.CPU || CPUEnabled) && (!isGpu || GPUEnabled))
                     {
                         found.Add(chip);
@@ -64,7 +64,7 @@ namespace OpenHardwareMonitor.Hardware
                 }
             }
             // GPUs of both makers form one kind, in the order of their folders.
-            Hardware = found.OrderBy(chip => (HardwareType)Math.Min((int)chip.HardwareType, (int)HardwareType.GpuAti)).ToArray();
+            Hardware = found.OrderBy(chip => chip.HardwareType >= HardwareType.GpuAti ? HardwareType.GpuAti : chip.HardwareType).ToArray();
         }
 
         public void Close()
