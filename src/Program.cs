@@ -42,8 +42,8 @@ namespace EC2_MONITOR
                 {
                     Console.WriteLine("Bad interval value (Int32)");
                 }
-                Init(2000);
             }
+            Init(interval);
         }
 
         static void Init(int interval)
@@ -134,8 +134,7 @@ namespace EC2_MONITOR
             }
             catch (Exception _ex)
             {
-                // On any failure the result is "|", so the completion handler still treats it as a
-                // reading.
+                // On any failure the result is "|", which the completion handler drops.
                 temp = "|";
                 Console.WriteLine("GetTemps: {0}", _ex.GetType().Name +
                     ":\r\n" + _ex.Message + "\r\n" + _ex.StackTrace + "\r\n\r\n" + _ex.InnerException);
@@ -153,9 +152,9 @@ namespace EC2_MONITOR
 
         static void bwGetTemp_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // A string is accepted only if it holds a '|'. A motherboard-only reading such as "40"
-            // is dropped, but the error value "|" passes and is printed and written.
-            if (!string.IsNullOrEmpty(tempValue) && (tempValue.IndexOf('|') != -1))
+            // Any reading is accepted, a motherboard-only one such as "40" included, but not the
+            // error value "|".
+            if (!string.IsNullOrEmpty(tempValue) && tempValue != "|")
             {
                 Console.WriteLine(tempValue);
                 try

@@ -89,25 +89,35 @@ namespace EC2_MONITOR.Tests
             Assert.Contains("40|55", run.Lines);
         }
 
+        [Fact]
+        public void NoArgumentStartsAt2000MsAndAGivenIntervalHoldsFromTheFirstReading()
+        {
+            Assert.Contains("40|55", Run("", true, lines => lines.Contains("40|55"), "nct6775:40000", "amdgpu:55000").Lines);
+            var watch = Stopwatch.StartNew();
+            var run = Run("5000", true, lines => watch.Elapsed > TimeSpan.FromSeconds(3), "nct6775:40000", "amdgpu:55000");
+
+            Assert.DoesNotContain("40|55", run.Lines);
+        }
+
         // Error paths
 
         [Fact]
-        public void BoardOnlyReadingIsNeitherPrintedNorStored()
+        public void BoardOnlyReadingIsPrintedAndStored()
         {
-            var run = Run("500", true, lines => false, "nct6775:40000");
+            var run = Run("500", true, lines => lines.Contains("40"), "nct6775:40000");
 
-            Assert.DoesNotContain(run.Lines, line => line.Contains("40"));
-            Assert.Null(run.Stored);
+            Assert.Contains("40", run.Lines);
+            Assert.Equal("40", run.Stored);
         }
 
         [Fact]
-        public void ReadingThatIsNotANumberGivesTheErrorValue()
+        public void ReadingThatIsNotANumberIsReportedAndNotStored()
         {
-            var run = Run("500", true, lines => lines.Contains("|"), "nct6775:hot", "amdgpu:55000");
+            var run = Run("500", true, lines => lines.Any(line => line.StartsWith("GetTemps: FormatException")),
+                "nct6775:hot", "amdgpu:55000");
 
-            Assert.Contains(run.Lines, line => line.StartsWith("GetTemps: FormatException"));
-            Assert.Contains("|", run.Lines);
-            Assert.Equal("|", run.Stored);
+            Assert.DoesNotContain("|", run.Lines);
+            Assert.Null(run.Stored);
         }
 
         [Fact]
