@@ -116,6 +116,7 @@ namespace EC2_MONITOR.Tests
             var run = Run("500", true, lines => lines.Any(line => line.StartsWith("GetTemps: FormatException")),
                 "nct6775:hot", "amdgpu:55000");
 
+            Assert.Contains(run.Lines, line => line.StartsWith("GetTemps: FormatException"));
             Assert.DoesNotContain("|", run.Lines);
             Assert.Null(run.Stored);
         }
