@@ -30,15 +30,15 @@ namespace EC2_MONITOR
                 {
                     interval = Convert.ToInt32(args[0]);
                 }
-                catch (FormatException _fe)
+                catch (FormatException)
                 {
                     Console.WriteLine("Bad interval value (Int32)");
                 }
-                catch (InvalidCastException _ice)
+                catch (InvalidCastException)
                 {
                     Console.WriteLine("Bad interval value (Int32)");
                 }
-                catch (OverflowException _oe)
+                catch (OverflowException)
                 {
                     Console.WriteLine("Bad interval value (Int32)");
                 }
@@ -55,7 +55,7 @@ namespace EC2_MONITOR
                     WorkerSupportsCancellation = false
                 };
             bwGetTemp.DoWork += bwGetTemp_DoWork;
-            bwGetTemp.RunWorkerCompleted += (bwGetTemp_RunWorkerCompleted);
+            bwGetTemp.RunWorkerCompleted += bwGetTemp_RunWorkerCompleted;
             InitOHM();
             _timer = new Timer(interval);
             _timer.Elapsed += _timer_Elapsed;
