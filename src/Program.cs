@@ -168,7 +168,6 @@ namespace EC2_MONITOR
                 catch (UnauthorizedAccessException) { }
                 catch (NullReferenceException) { }
                 catch (SecurityException) { }
-                // The timer switches to the static interval only after the first accepted reading.
                 _timer.Interval = interval;
             }
         }
