@@ -56,15 +56,14 @@ namespace OpenHardwareMonitor.Hardware
                     var chip = new Chip(TypeOf(File.ReadAllText(Path.Combine(folder, "name")).Trim()),
                         InNumberOrder(Directory.GetFiles(folder, "temp*_input")).Select(file => new Sensor(
                             int.Parse(File.ReadAllText(file).Trim(), CultureInfo.InvariantCulture) / 1000f)).ToArray());
-                    bool isGpu = chip.HardwareType >= HardwareType.GpuAti;
-                    if ((chip.HardwareType != HardwareType.CPU || CPUEnabled) && (!isGpu || GPUEnabled))
+                    if ((chip.HardwareType != HardwareType.CPU || CPUEnabled) && (!IsGpu(chip.HardwareType) || GPUEnabled))
                     {
                         found.Add(chip);
                     }
                 }
             }
             // GPUs of both makers form one kind, in the order of their folders.
-            Hardware = found.OrderBy(chip => chip.HardwareType >= HardwareType.GpuAti ? HardwareType.GpuAti : chip.HardwareType).ToArray();
+            Hardware = found.OrderBy(chip => IsGpu(chip.HardwareType) ? HardwareType.GpuAti : chip.HardwareType).ToArray();
         }
 
         public void Close()
@@ -87,6 +86,11 @@ namespace OpenHardwareMonitor.Hardware
                 default:
                     return HardwareType.Motherboard;
             }
+        }
+
+        static bool IsGpu(HardwareType type)
+        {
+            return type >= HardwareType.GpuAti;
         }
 
         // hwmon2 comes before hwmon10, and temp2_input before temp10_input.
